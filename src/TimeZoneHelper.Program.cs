@@ -65,7 +65,10 @@ namespace TimeZoneHelper
                 SetProcessDPIAware();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                string owner = WindowsIdentity.GetCurrent().User.Value;
+                WindowsIdentity identity = WindowsIdentity.GetCurrent();
+                string owner;
+                // Mono has no SIDs; there the account name stands in for the SID.
+                try { owner = identity.User.Value; } catch (NotImplementedException) { owner = identity.Name; }
                 bool createdNew;
                 // Keyed by the user's SID in the Local namespace: one window per account per
                 // session.

@@ -78,6 +78,34 @@ namespace TimeZoneHelper
                 DateTime utc = new DateTime(2026, 7, 1, 12, 0, 0, DateTimeKind.Utc);
                 Assert(TimeZoneInfo.ConvertTimeFromUtc(utc, pacific).Hour == 5, "美国夏令时使用动态规则", ref passed);
                 Assert(TimeZoneInfo.GetSystemTimeZones().Count > 50, "Windows 完整时区列表可读取", ref passed);
+
+                // The window, driven on a fake of its own as the user would.
+                FakeSystem windowFake = new FakeSystem();
+                string windowDir = Path.Combine(dir, "window");
+                using (MainForm form = new MainForm(new ZoneController(windowFake, new BackupStore(windowDir, "test-machine", "test-user")), null))
+                {
+                    form.Show();
+                    Assert(form.Ready && form.zoneLabel.Text.Contains("China Standard Time") && form.originalLabel.Text.Contains("China Standard Time"), "窗口显示当前及原时区", ref passed);
+                    foreach (ZoneItem item in form.zoneList.Items)
+                        if (item.Zone.Id == "Tokyo Standard Time") form.zoneList.SelectedItem = item;
+                    form.daylightBox.Checked = false;
+                    form.changeButton.PerformClick();
+                    Assert(windowFake.State.Id == "Tokyo Standard Time" && !windowFake.State.DaylightDisabled && form.zoneLabel.Text.Contains("Tokyo"), "窗口切换时区", ref passed);
+                    form.restoreButton.PerformClick();
+                    Assert(windowFake.State.Id == "China Standard Time" && windowFake.State.DaylightDisabled, "窗口恢复原时区", ref passed);
+                    windowFake.State.Id = "UTC";
+                    form.refreshButton.PerformClick();
+                    Assert(form.zoneLabel.Text.Contains("UTC"), "窗口刷新显示外部更改", ref passed);
+                    windowFake.Fail = true;
+                    form.changeButton.PerformClick();
+                    Assert(form.statusLabel.Text.Contains("模拟取消授权") && form.changeButton.Enabled && form.restoreButton.Enabled, "窗口显示拒绝原因并保持可用", ref passed);
+                }
+                File.WriteAllText(Path.Combine(windowDir, "original-v1.json"), "{broken");
+                using (MainForm form = new MainForm(new ZoneController(windowFake, new BackupStore(windowDir, "test-machine", "test-user")), null))
+                {
+                    form.Show();
+                    Assert(!form.Ready && !form.changeButton.Enabled && !form.restoreButton.Enabled && form.statusLabel.Text.Contains("备份无法读取"), "损坏备份时窗口禁止切换", ref passed);
+                }
                 return passed + " tests passed; real Windows timezone was not modified.";
             }
             finally { Directory.Delete(dir, true); }
@@ -87,6 +115,14 @@ namespace TimeZoneHelper
         {
             if (!condition) throw new Exception("FAIL: " + name);
             passed++;
+        }
+
+        private static void Expect<T>(Action action, string name, ref int passed) where T : Exception
+        {
+            try { action(); }
+            catch (T) { passed++; return; }
+            catch (Exception exception) { throw new Exception("FAIL: " + name, exception); }
+            throw new Exception("FAIL: " + name);
         }
     }
 }

@@ -1,0 +1,49 @@
+#!/usr/bin/env bash
+# Builds the program, runs its self-test under Xvfb and checks each command-line mode on the
+# stand-ins in stubs/. The zone in place before the run is set back at the end.
+set -u
+cd "$(dirname "$0")/.."
+dotnet build -nologo -v q TimeZoneHelper.csproj || exit 1
+# The window's backup and log of these runs stay out of the user's own folder.
+export XDG_DATA_HOME=$(mktemp -d)
+temp=${TMPDIR:-/tmp}
+passed=0 failed=0
+check() { if [ "$2" = 0 ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
+result() { echo "$temp/TimeZoneHelper-$(od -An -N16 -tx1 /dev/urandom | tr -d ' \n').json"; }
+request() { printf '%s' "$1" | base64 -w0; }
+
+out=$(xvfb-run -a stubs/run --self-test); code=$?
+echo "$out"
+check "--self-test" $([ $code = 0 ] && [[ $out == *"tests passed"* ]]; echo $?)
+
+before=$(stubs/run --inspect)
+check "--inspect prints the zone as JSON" $([[ $before == '{"Id":"'*'","DaylightDisabled":'* ]]; echo $?)
+
+file=$(result)
+stubs/run --set-zone "$(request '{"Id":"Tokyo Standard Time","DaylightDisabled":true}')" "$file"; code=$?
+check "--set-zone switches the zone" $([ $code = 0 ] && [[ $(cat "$file") == '{"Ok":true,'* ]] &&
+  [[ $(stubs/run --inspect) == '{"Id":"Tokyo Standard Time","DaylightDisabled":true,'* ]]; echo $?)
+rm -f "$file"
+
+file=$(result)
+stubs/run --set-zone "$(request '{"Id":"Nowhere Standard Time","DaylightDisabled":false}')" "$file"; code=$?
+check "--set-zone reports an unknown zone" $([ $code = 1 ] && [[ $(cat "$file") == '{"Ok":false,"Error":"'*'Nowhere'* ]]; echo $?)
+rm -f "$file"
+
+outside=$(mktemp -d)/TimeZoneHelper-0123456789abcdef0123456789abcdef.json
+stubs/run --set-zone "$(request '{"Id":"UTC","DaylightDisabled":false}')" "$outside" 2>/dev/null; code=$?
+check "--set-zone refuses a result path outside the temp folder" $([ $code = 1 ] && [ ! -e "$outside" ] &&
+  [[ $(stubs/run --inspect) == '{"Id":"Tokyo Standard Time",'* ]]; echo $?)
+
+stubs/run --unknown 2>/dev/null
+check "an unknown argument exits 1" $([ $? = 1 ]; echo $?)
+
+png=$(mktemp -d)/preview.png
+xvfb-run -a stubs/run --preview "$png" 2>/dev/null; code=$?
+check "--preview writes a PNG of the window" $([ $code = 0 ] && [ "$(head -c 4 "$png" | tail -c 3)" = PNG ]; echo $?)
+
+file=$(result)
+stubs/run --set-zone "$(request "$before")" "$file" >/dev/null
+rm -f "$file"
+echo "$passed passed, $failed failed"
+[ $failed = 0 ]
