@@ -128,15 +128,16 @@ namespace TimeZoneHelper
         {
             Card card = new Card();
             card.SetBounds(12, top, 576, height);
-            AddLabel(card, 10, 20).Text = title;
-            card.Controls[0].Font = new Font(Font, FontStyle.Bold);
+            Label heading = AddLabel(card, 10, 20);
+            heading.Text = title;
+            heading.Font = new Font(Font, FontStyle.Bold);
             Controls.Add(card);
             return card;
         }
 
         private static Label AddLabel(Control parent, int top, int height)
         {
-            Label label = new Label { BackColor = Color.White };
+            Label label = new Label();
             label.SetBounds(16, top, parent.Width - 32, height);
             parent.Controls.Add(label);
             return label;

@@ -4,8 +4,10 @@
 set -u
 cd "$(dirname "$0")/.."
 dotnet build -nologo -v q TimeZoneHelper.csproj || exit 1
+work=$(mktemp -d)
+trap 'rm -rf "$work"' EXIT
 # The window's backup and log of these runs stay out of the user's own folder.
-export XDG_DATA_HOME=$(mktemp -d)
+export XDG_DATA_HOME=$work/data
 temp=${TMPDIR:-/tmp}
 passed=0 failed=0
 check() { if [ "$2" = 0 ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
@@ -30,7 +32,7 @@ stubs/run --set-zone "$(request '{"Id":"Nowhere Standard Time","DaylightDisabled
 check "--set-zone reports an unknown zone" $([ $code = 1 ] && [[ $(cat "$file") == '{"Ok":false,"Error":"'*'Nowhere'* ]]; echo $?)
 rm -f "$file"
 
-outside=$(mktemp -d)/TimeZoneHelper-0123456789abcdef0123456789abcdef.json
+outside=$work/TimeZoneHelper-0123456789abcdef0123456789abcdef.json
 stubs/run --set-zone "$(request '{"Id":"UTC","DaylightDisabled":false}')" "$outside" 2>/dev/null; code=$?
 check "--set-zone refuses a result path outside the temp folder" $([ $code = 1 ] && [ ! -e "$outside" ] &&
   [[ $(stubs/run --inspect) == '{"Id":"Tokyo Standard Time",'* ]]; echo $?)
@@ -38,7 +40,7 @@ check "--set-zone refuses a result path outside the temp folder" $([ $code = 1 ]
 stubs/run --unknown 2>/dev/null
 check "an unknown argument exits 1" $([ $? = 1 ]; echo $?)
 
-png=$(mktemp -d)/preview.png
+png=$work/preview.png
 xvfb-run -a stubs/run --preview "$png" 2>/dev/null; code=$?
 check "--preview writes a PNG of the window" $([ $code = 0 ] && [ "$(head -c 4 "$png" | tail -c 3)" = PNG ]; echo $?)
 
