@@ -11,8 +11,12 @@ export XDG_DATA_HOME=$work/data
 temp=${TMPDIR:-/tmp}
 passed=0 failed=0
 check() { if [ "$2" = 0 ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
-result() { echo "$temp/TimeZoneHelper-$(od -An -N16 -tx1 /dev/urandom | tr -d ' \n').json"; }
-request() { printf '%s' "$1" | base64 -w0; }
+# Runs the --set-zone worker with a ZoneState's JSON; its exit code goes to $code, its result file to $reply.
+set_zone() {
+  local file="$temp/TimeZoneHelper-$(od -An -N16 -tx1 /dev/urandom | tr -d ' \n').json"
+  stubs/run --set-zone "$(printf '%s' "$1" | base64 -w0)" "$file"; code=$?
+  reply=$(cat "$file"); rm -f "$file"
+}
 
 out=$(xvfb-run -a stubs/run --self-test); code=$?
 echo "$out"
@@ -21,19 +25,15 @@ check "--self-test" $([ $code = 0 ] && [[ $out == *"tests passed"* ]]; echo $?)
 before=$(stubs/run --inspect)
 check "--inspect prints the zone as JSON" $([[ $before == '{"Id":"'*'","DaylightDisabled":'* ]]; echo $?)
 
-file=$(result)
-stubs/run --set-zone "$(request '{"Id":"Tokyo Standard Time","DaylightDisabled":true}')" "$file"; code=$?
-check "--set-zone switches the zone" $([ $code = 0 ] && [[ $(cat "$file") == '{"Ok":true,'* ]] &&
+set_zone '{"Id":"Tokyo Standard Time","DaylightDisabled":true}'
+check "--set-zone switches the zone" $([ $code = 0 ] && [[ $reply == '{"Ok":true,'* ]] &&
   [[ $(stubs/run --inspect) == '{"Id":"Tokyo Standard Time","DaylightDisabled":true,'* ]]; echo $?)
-rm -f "$file"
 
-file=$(result)
-stubs/run --set-zone "$(request '{"Id":"Nowhere Standard Time","DaylightDisabled":false}')" "$file"; code=$?
-check "--set-zone reports an unknown zone" $([ $code = 1 ] && [[ $(cat "$file") == '{"Ok":false,"Error":"'*'Nowhere'* ]]; echo $?)
-rm -f "$file"
+set_zone '{"Id":"Nowhere Standard Time","DaylightDisabled":false}'
+check "--set-zone reports an unknown zone" $([ $code = 1 ] && [[ $reply == '{"Ok":false,"Error":"'*'Nowhere'* ]]; echo $?)
 
 outside=$work/TimeZoneHelper-0123456789abcdef0123456789abcdef.json
-stubs/run --set-zone "$(request '{"Id":"UTC","DaylightDisabled":false}')" "$outside" 2>/dev/null; code=$?
+stubs/run --set-zone "$(printf '%s' '{"Id":"UTC","DaylightDisabled":false}' | base64 -w0)" "$outside" 2>/dev/null; code=$?
 check "--set-zone refuses a result path outside the temp folder" $([ $code = 1 ] && [ ! -e "$outside" ] &&
   [[ $(stubs/run --inspect) == '{"Id":"Tokyo Standard Time",'* ]]; echo $?)
 
@@ -44,8 +44,6 @@ png=$work/preview.png
 xvfb-run -a stubs/run --preview "$png" 2>/dev/null; code=$?
 check "--preview writes a PNG of the window" $([ $code = 0 ] && [ "$(head -c 4 "$png" | tail -c 3)" = PNG ]; echo $?)
 
-file=$(result)
-stubs/run --set-zone "$(request "$before")" "$file" >/dev/null
-rm -f "$file"
+set_zone "$before"
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
