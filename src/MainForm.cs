@@ -15,7 +15,7 @@ namespace TimeZoneHelper
     {
         private readonly ZoneController controller;
         private readonly string previewPath;
-        internal readonly Label zoneLabel, autoLabel, originalLabel, folderLabel, statusLabel;
+        internal readonly Label zoneLabel, autoLabel, originalLabel, statusLabel;
         internal readonly ComboBox zoneList = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         internal readonly CheckBox daylightBox = new CheckBox { Text = "关闭夏令时" };
         internal readonly Button changeButton = new Button { Text = "切换时区", Enabled = false };
@@ -51,8 +51,7 @@ namespace TimeZoneHelper
             restoreButton.SetBounds(440, 50, 120, 30);
             original.Controls.Add(restoreButton);
             Card folder = AddCard("备份与操作记录位置", 340, 64);
-            folderLabel = AddLabel(folder, 34, 20);
-            folderLabel.Text = controller.DirectoryPath;
+            AddLabel(folder, 34, 20).Text = controller.DirectoryPath;
             refreshButton.SetBounds(12, 416, 100, 30);
             statusLabel = new Label { ForeColor = Color.FromArgb(40, 60, 90) };
             statusLabel.SetBounds(124, 412, 464, 80);
